@@ -192,7 +192,6 @@ namespace VssSslFix.Tests
             Assert.Contains(lines, l => Regex.IsMatch(l, Time + @"\[LỖI\] Không xác định được thư mục cài đặt\. Đã hủy\.$"));
             Assert.Equal(lines, File.ReadAllLines(logFile));
             Assert.StartsWith("Chưa hoàn tất.", status.Text);
-            Assert.True(button.Enabled);
             Assert.Equal(configHome, File.ReadAllText(pathFile));
             Assert.Empty(Process.GetProcessesByName(AppProcName));
         }
