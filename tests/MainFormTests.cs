@@ -136,14 +136,12 @@ namespace VssSslFix.Tests
             Open(delegate(Form f)
             {
                 GuideForm guide = f as GuideForm;
-                if (guide == null)
+                if (guide != null)
                 {
-                    f.Close();
-                    return;
+                    guides++;
+                    picture = guide.Controls.OfType<PictureBox>().Single().Image != null;
                 }
-                guides++;
-                picture = guide.Controls.OfType<PictureBox>().Single().Image != null;
-                Click(guide, "Đã hiểu");
+                Click(f, "Đã hiểu");
             });
 
             Press();
