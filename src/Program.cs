@@ -215,10 +215,10 @@ namespace VssSslFix
             Info("Bước 3/5: Mở phần mềm bằng quyền quản trị...");
             try
             {
-                // UseShellExecute without a verb gives the child this helper's rights. The program
-                // therefore runs elevated only when the helper itself was started as
-                // administrator.
-                StartProcess(appExe, dir);
+                // StartProcess asks for administrator rights with the "runas" verb, so the program
+                // runs elevated even when the helper itself was not. The returned handle is not
+                // needed and is released at once.
+                using (StartProcess(appExe, dir)) { }
             }
             catch (Exception e)
             {
@@ -265,23 +265,25 @@ namespace VssSslFix
             {
                 // Process.Start can return null when the shell starts nothing new. In that case
                 // there is nothing to wait on, and the step still counts as done.
-                Process sslProc = StartProcess(sslExe, dir);
-                if (sslProc != null)
+                using (Process sslProc = StartProcess(sslExe, dir))
                 {
-                    // 120 seconds is 120000 ms. A timeout is only a warning, and the run goes on
-                    // to the final step.
-                    if (sslProc.WaitForExit(SslUtilTimeoutSeconds * 1000))
+                    if (sslProc != null)
                     {
-                        Ok("SslUtil đã chạy xong.");
+                        // 120 seconds is 120000 ms. A timeout is only a warning, and the run goes
+                        // on to the final step.
+                        if (sslProc.WaitForExit(SslUtilTimeoutSeconds * 1000))
+                        {
+                            Ok("SslUtil đã chạy xong.");
+                        }
+                        else
+                        {
+                            Warn("SslUtil chạy quá " + SslUtilTimeoutSeconds + " giây, tiếp tục bước cuối.");
+                        }
                     }
                     else
                     {
-                        Warn("SslUtil chạy quá " + SslUtilTimeoutSeconds + " giây, tiếp tục bước cuối.");
+                        Ok("Đã gửi lệnh chạy SslUtil.");
                     }
-                }
-                else
-                {
-                    Ok("Đã gửi lệnh chạy SslUtil.");
                 }
             }
             catch (Exception e)
@@ -430,6 +432,7 @@ namespace VssSslFix
             ProcessStartInfo psi = new ProcessStartInfo(path);
             psi.WorkingDirectory = workDir;
             psi.UseShellExecute = true;
+            psi.Verb = "runas";
             return Process.Start(psi);
         }
 
