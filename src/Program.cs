@@ -532,7 +532,7 @@ namespace VssSslFix
             {
                 // The name must match the manifest resource name exactly. If it is not embedded,
                 // the stream is null and the picture stays empty.
-                System.IO.Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("huongdan.png");
+                Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("huongdan.png");
                 if (s != null)
                 {
                     // The stream stays open, because GDI+ reads from it for the image's whole
