@@ -479,7 +479,7 @@ namespace VssSslFix
         }
 
         void Info(string m) { Log("", m, Color.Black); }
-        void Ok(string m) { Log("[OK] ", m, Color.FromArgb(0, 128, 0)); }
+        void Ok(string m) { Log("[OK] ", m, Color.Green); }
         void Warn(string m) { Log("[!] ", m, Color.FromArgb(200, 120, 0)); }
         void Err(string m) { Log("[LỖI] ", m, Color.Firebrick); }
 
